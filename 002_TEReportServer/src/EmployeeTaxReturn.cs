@@ -1,0 +1,12 @@
+namespace TEReportServer
+{
+    public class EmployeeTaxReturn
+    {
+        public string NameId { get; set; }
+        public string Name { get; set; }
+        public string WorksNunber { get; set; }
+        public string Description { get; set; }
+        public string BoxNumber { get; set; }
+        public decimal Amount { get; set; }
+    }
+}
