@@ -4,8 +4,8 @@ using System.Windows.Forms;
 using Microsoft.Reporting.WinForms;
 using System.IO;
 using System.Reflection;
-using Brarozo.BRIROTEC.Core;
-using Brarozo.BRIROTEC.DBHelper;
+using Iris.PTP.Core;
+using Iris.PTP.DBHelper;
 using System.Data.SqlClient;
 
 namespace TEReportServer

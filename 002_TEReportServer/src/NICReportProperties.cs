@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Reporting.WinForms;
-using Brarozo.BRIROTEC.Core;
-using Brarozo.BRIROTEC.DBHelper;
+using Iris.PTP.Core;
+using Iris.PTP.DBHelper;
 using System.Data.SqlClient;
 using System.Data;
 
@@ -60,7 +60,7 @@ namespace TEReportServer
             {
                 // This assigns the inherited _con field, which is disposed when this using block
                 // ends.
-                using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(BRIROTECProduct.TaxEfficiency)))
+                using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.TaxEfficiency)))
                 {
                     cmd.Connection = _con;
                     cmd.CommandText = String.Format("Select isnull(Employee.Surname,'') + ', ' + isnull(Employee.Forename1,'') + isnull(Employee.Forename2,'')  AS FullName, Expense.Description, [Transaction].Cash, [Transaction].Type, [Transaction].EmployeeId, [Transaction].ID " +
@@ -92,6 +92,10 @@ namespace TEReportServer
                             // rounded to 170.37. Decimal.Round rounds midpoints to even, so 0.125
                             // becomes 0.12.
                             row.NIC = Decimal.Round((row.Cash * (NICRate / 100)), 2);
+
+                            // The van cap in BuildNotificationMessages reads Option00 of van rows.
+                            if (row.TransactionType == "G")
+                                row.Option00 = GetVanOption00(row.TransactionId);
                             
                             // add if not 'H' type (loans) or total outstanding exceeds 10000
                             if (row.TransactionType == "H")
@@ -124,7 +128,7 @@ namespace TEReportServer
         {
             using (SqlCommand cmd = new SqlCommand())
             {
-                using (SqlConnection con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(BRIROTECProduct.TaxEfficiency)))
+                using (SqlConnection con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.TaxEfficiency)))
                 {
                     cmd.Connection = con;
                     cmd.CommandText = "Select sum(Interest.Loan1_BalanceOutstanding), sum(Interest.Loan2_BalanceOutstanding), sum(Interest.Loan3_BalanceOutstanding), sum(Interest.Loan4_BalanceOutstanding), sum(Interest.Loan5_BalanceOutstanding) " +
@@ -154,6 +158,29 @@ namespace TEReportServer
                         }
                         else
                             return false;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Option00 of the van transaction, 0 when it has none.
+        /// </summary>
+        private int GetVanOption00(int transactionID)
+        {
+            using (SqlCommand cmd = new SqlCommand())
+            {
+                using (SqlConnection con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.TaxEfficiency)))
+                {
+                    cmd.Connection = con;
+                    cmd.CommandText = "Select [Transaction].Option00 FROM [Transaction] WHERE [Transaction].ID = @TransactionId";
+                    cmd.Parameters.Add("TransactionId", System.Data.SqlDbType.Int).Value = transactionID;
+
+                    con.Open();
+
+                    using (SqlDataReader reader = cmd.ExecuteReader())
+                    {
+                        return reader.Read() ? GetDBIntValue(reader, 0) : 0;
                     }
                 }
             }

@@ -2,8 +2,8 @@ using System;
 using Microsoft.Reporting.WinForms;
 using System.Collections.Generic;
 using System.Linq;
-using Brarozo.BRIROTEC.DBHelper;
-using Brarozo.BRIROTEC.Core;
+using Iris.PTP.DBHelper;
+using Iris.PTP.Core;
 using System.Data.SqlClient;
 using System.Data;
 
@@ -82,7 +82,7 @@ namespace TEReportServer
 
             using (SqlCommand cmd = new SqlCommand())
             {
-                using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(BRIROTECProduct.TaxEfficiency)))
+                using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.TaxEfficiency)))
                 {
                     cmd.Connection = _con;
                     // Benefits and the department condition are pasted into the SQL text. {1} sits
