@@ -75,7 +75,7 @@ namespace Microsoft.Reporting.WinForms
                     byte[] types = path.PathTypes;
                     for (int start = 0, end; start < points.Length; start = end)
                     {
-                        for (end = start + 1; end < points.Length && (types[end] & 7) != 0; end++) { }
+                        for (end = start + 1; end < points.Length && (types[end] & 7) != 0 && (types[end - 1] & 0x80) == 0; end++) { }
                         polygons.Add(points.Skip(start).Take(end - start).ToArray());
                     }
                 }
@@ -91,26 +91,28 @@ namespace Microsoft.Reporting.WinForms
                 foreach (var v in values) emf.Write(v);
                 count++;
             };
+            // libgdiplus fills each polygon of a POLYPOLYGON16 on its own, so the glyphs' holes (the
+            // contours turning against the largest one) are filled white over the black outlines.
+            double outer = polygons.Select(Area).OrderByDescending(Math.Abs).FirstOrDefault();
+            Action<List<PointF[]>> fill = figures =>
+            {
+                record(37, new[] { 1 });                   // EMR_SELECTOBJECT: the brush
+                if (figures.Count == 0)
+                    return;
+                // EMR_POLYPOLYGON16: bounds, counts, then 16-bit points
+                record(91, new[] { 0, 0, w, h, figures.Count, figures.Sum(f => f.Length) }
+                    .Concat(figures.Select(f => f.Length))
+                    .Concat(figures.SelectMany(f => f).Select(p => (ushort)Math.Round(p.X) | (int)Math.Round(p.Y) << 16)).ToArray());
+            };
 
             record(1, new int[20]);                        // EMR_HEADER, filled in below
             record(19, new[] { 1 });                       // EMR_SETPOLYFILLMODE: ALTERNATE
             record(39, new[] { 1, 0, 0, 0 });              // EMR_CREATEBRUSHINDIRECT: solid black as object 1
-            record(37, new[] { 1 });                       // EMR_SELECTOBJECT
-            if (polygons.Count > 0)
-            {
-                // EMR_POLYPOLYGON16: bounds, counts, then 16-bit points
-                int points = polygons.Sum(p => p.Length);
-                emf.Write(91);
-                emf.Write(8 + 16 + 8 + 4 * polygons.Count + 4 * points);
-                foreach (var v in new[] { 0, 0, w, h, polygons.Count, points }) emf.Write(v);
-                foreach (var p in polygons) emf.Write(p.Length);
-                foreach (var p in polygons.SelectMany(p => p))
-                {
-                    emf.Write((short)Math.Round(p.X));
-                    emf.Write((short)Math.Round(p.Y));
-                }
-                count++;
-            }
+            record(37, new[] { unchecked((int)0x80000008) }); // EMR_SELECTOBJECT: the stock NULL_PEN, no outline
+            fill(polygons.Where(p => Math.Sign(Area(p)) == Math.Sign(outer)).ToList());
+            record(40, new[] { 1 });                       // EMR_DELETEOBJECT
+            record(39, new[] { 1, 0, 0xFFFFFF, 0 });       // EMR_CREATEBRUSHINDIRECT: solid white as object 1
+            fill(polygons.Where(p => Math.Sign(Area(p)) != Math.Sign(outer)).ToList());
             record(14, new[] { 0, 16, 20 });               // EMR_EOF
 
             // EMR_HEADER: bounds and frame (0.01 mm), signature, version, size, records, handles,
@@ -120,6 +122,11 @@ namespace Microsoft.Reporting.WinForms
             foreach (var v in new[] { 0, 0, w - 1, h - 1, 0, 0, mmW * 100, mmH * 100, 0x464D4520, 0x10000, (int)records.Length, count, 2, 0, 0, 0, w, h, mmW, mmH })
                 emf.Write(v);
             return records.ToArray();
+        }
+
+        private static double Area(PointF[] polygon)
+        {
+            return polygon.Select((p, i) => (double)p.X * polygon[(i + 1) % polygon.Length].Y - (double)polygon[(i + 1) % polygon.Length].X * p.Y).Sum();
         }
     }
 }
