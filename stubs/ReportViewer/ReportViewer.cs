@@ -11,10 +11,11 @@ namespace Microsoft.Reporting.WinForms
 
     public class ReportViewer : UserControl
     {
-        private readonly TextBox _page = new TextBox { Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        private readonly Label _page = new Label { AutoSize = true };
 
         public ReportViewer()
         {
+            AutoScroll = true;
             Controls.Add(_page);
             LocalReport = new LocalReport();
         }

@@ -3,7 +3,7 @@
 # schema.sql the first time), and starts the SQL Server stand-in on 127.0.0.1:14330 in the background.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
+pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null
 psql_() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtA $*"; }
 if [ -z "$(psql_ "-c \"select 1 from pg_roles where rolname = 'tereport'\"")" ]; then
   psql_ "-c \"create role tereport login password 'tereport'\""
