@@ -62,7 +62,11 @@ namespace Program.Tests
 
                 Assert.Contains(message, text);
                 if (line == null)
-                    Assert.Contains("file not found", text);
+                {
+                    // Both searched folders are listed: the starter's own, then its parent.
+                    Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(text, "file not found in").Count);
+                    Assert.Contains("/starter] ==> file not found in [/tmp/", text);
+                }
                 Assert.False(Directory.Exists(Path.Combine(_tmp, "delete_me_PTPTax_DALROFEN")));
             }
         }
