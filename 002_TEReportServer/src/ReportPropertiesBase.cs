@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
-using System.Linq;
 using Microsoft.Reporting.WinForms;
 
 namespace TEReportServer
@@ -46,10 +45,13 @@ namespace TEReportServer
         {
             get
             {
-                int id = 0;
-                var ids = (Value("Departments") ?? string.Empty).Split(',', ';', ' ')
-                    .Where(d => int.TryParse(d, NumberStyles.Integer, CultureInfo.InvariantCulture, out id))
-                    .Select(d => id.ToString(CultureInfo.InvariantCulture)).ToList();
+                var ids = new List<int>();
+                foreach (var department in (Value("Departments") ?? string.Empty).Split(',', ';', ' '))
+                {
+                    int id;
+                    if (int.TryParse(department, NumberStyles.Integer, CultureInfo.InvariantCulture, out id))
+                        ids.Add(id);
+                }
                 return ids.Count == 0 ? string.Empty : string.Format(" AND Employee.DepartmentId IN ({0})", string.Join(",", ids));
             }
         }
