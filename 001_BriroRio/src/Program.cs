@@ -31,8 +31,8 @@ namespace BriroRio
             try
             {
                 // The old file is removed before the drives are read, so if gathering or saving
-                // fails, no list file is left at all. Any exception is swallowed and the program
-                // exits silently.
+                // fails, no list file is left at all. The error is then shown and the exit code
+                // is 1.
                 if (File.Exists(outfilename))
                 {
                     File.Delete(outfilename);
@@ -70,8 +70,11 @@ namespace BriroRio
 
                 dinfo.Save(outfilename);
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
+            }
         }
     }
 }

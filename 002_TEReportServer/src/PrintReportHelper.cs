@@ -102,6 +102,7 @@ namespace TEReportServer
             ev.Graphics.FillRectangle(Brushes.White, adjustedRect);
 
             ev.Graphics.DrawImage(pageImage, adjustedRect);
+            pageImage.Dispose();
 
             _currentPageIndex++;
             ev.HasMorePages = (_currentPageIndex < _streams.Count);

@@ -76,8 +76,7 @@ namespace PTPAccessHack
 
         public void SaveToXmlFile(string file)
         {
-            // Any failure while writing is swallowed, so the caller sees no output file and no
-            // error.
+            // A failure while writing is shown and sets exit code 1.
             try
             {
                 var fi = new FileInfo(file);
@@ -102,7 +101,11 @@ namespace PTPAccessHack
                 // An existing file at this path is overwritten.
                 xdoc.Save(fi.FullName);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
+            }
         }
     }
 

@@ -16,7 +16,7 @@ namespace PriteTix
         /// <returns></returns>
         public static DirectoryInfo CopyTo(this DirectoryInfo sourceDir, string destinationPath, bool overwrite = false)
         {
-            var sourcePath = sourceDir.FullName;
+            var sourcePath = sourceDir.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var destDirInfo = new DirectoryInfo(destinationPath);
             // Create the destination folder if it doesn't exist
             destDirInfo.Create();

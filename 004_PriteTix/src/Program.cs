@@ -45,6 +45,7 @@ namespace PriteTix
                 string cmdArguments = null;
                 string tempFolder = null;
                 string workingFolder = null;
+                Exception parseError = null;
 
 
                 try
@@ -106,12 +107,13 @@ namespace PriteTix
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    parseError = ex;
                 }
 
                 // haveArguments is only set on the last parse step, so any exception caught above
-                // leads here to the error message.
+                // leads here to the error message, which then shows the exception's message.
                 if (haveArguments)
                 {
                     // launch from temp folder with PTPTax.exe and other app files
@@ -127,6 +129,8 @@ namespace PriteTix
                     var title = "Installer Startup Error";
                     var sb = new StringBuilder();
                     sb.AppendFormat("Unable to read/parse installer start-up data file {0}", UPDATE_DATA_FILE).AppendLine();
+                    if (parseError != null)
+                        sb.AppendLine(parseError.Message);
                     sb.AppendLine().AppendLine("Please go to the website and download the latest installer");
                     MessageBox.Show(sb.ToString(), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }

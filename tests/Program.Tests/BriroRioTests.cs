@@ -22,5 +22,18 @@ namespace Program.Tests
             var written = root.Elements("drive").Select(e => string.Join("|", (string)e.Attribute("root_dir"), (string)e.Attribute("is_local"), (string)e.Attribute("type")));
             Assert.Equal(expected, written);
         }
+
+        [Fact]
+        public void AnUnwritableOutputFileIsReportedWithExitCodeOne()
+        {
+            var dir = Run.TempDir();
+            using (var process = Run.Start("mono", dir, null, Run.Exe("001_BriroRio", "BriroRio.exe"), "outfile=missing/drives.xml"))
+            {
+                var error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(1, process.ExitCode);
+                Assert.Contains("missing", error);
+            }
+        }
     }
 }
