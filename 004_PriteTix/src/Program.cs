@@ -18,12 +18,12 @@ namespace PriteTix
             // installer start-up file is in same directory as the starter
             // also check one directory deep for the environments where
             // the installer-starter & installer are sitting in the sub folder
-            var psf = new List<string>();
+            var searchedFolders = new List<string>();
             // The search starts in the folder of this running assembly, not the current working
             // directory.
             var sourceFolder = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             // Every folder searched is recorded so the not-found message can list them all.
-            psf.Add(sourceFolder.FullName);
+            searchedFolders.Add(sourceFolder.FullName);
             var dataFile = sourceFolder.GetFiles(UPDATE_DATA_FILE).FirstOrDefault();
             if (dataFile == null)
             {
@@ -32,7 +32,7 @@ namespace PriteTix
                 var parentFolder = sourceFolder.Parent;
                 if (parentFolder != null)
                 {
-                    psf.Add(parentFolder.FullName);
+                    searchedFolders.Add(parentFolder.FullName);
                     dataFile = parentFolder.GetFiles(UPDATE_DATA_FILE).FirstOrDefault();
                 }
             }
@@ -41,7 +41,7 @@ namespace PriteTix
             {
                 // pull out command-line arguments from start-up data file
                 bool haveArguments = false;
-                string staleExecutable = null;
+                string tempExecutable = null;
                 string cmdArguments = null;
                 string tempFolder = null;
                 string workingFolder = null;
@@ -90,18 +90,18 @@ namespace PriteTix
 
                             // then copy the app files to the temp folder, so that stale files
                             // which may be locked by other apps/processes do no harm
-                            var sourceFolder2 = new DirectoryInfo(workingFolder);
-                            if (sourceFolder2.Exists)
+                            var appFolder = new DirectoryInfo(workingFolder);
+                            if (appFolder.Exists)
                             {
                                 // The temporary folder is empty at this point, so no file copy
                                 // meets an existing target.
-                                sourceFolder2.CopyTo(tempFolder, false);
+                                appFolder.CopyTo(tempFolder, false);
                                 // The executable is run from the copy in the temporary folder,
                                 // under its original file name.
-                                staleExecutable = Path.Combine(tempFolder, Path.GetFileName(quotedString));
+                                tempExecutable = Path.Combine(tempFolder, Path.GetFileName(quotedString));
                                 // Launching also needs non-empty arguments; a line with none ends
                                 // in the error message.
-                                if (!string.IsNullOrEmpty(staleExecutable) && !string.IsNullOrEmpty(cmdArguments))
+                                if (!string.IsNullOrEmpty(tempExecutable) && !string.IsNullOrEmpty(cmdArguments))
                                     haveArguments = true;
                             }
                         }
@@ -117,7 +117,7 @@ namespace PriteTix
                 if (haveArguments)
                 {
                     // launch from temp folder with PTPTax.exe and other app files
-                    ProcessStartInfo startInfo = new ProcessStartInfo(staleExecutable, cmdArguments);
+                    ProcessStartInfo startInfo = new ProcessStartInfo(tempExecutable, cmdArguments);
                     startInfo.WorkingDirectory = tempFolder;
                     // The executable is started through the shell, and the working directory is
                     // the temporary copy.
@@ -141,9 +141,9 @@ namespace PriteTix
                 var sb = new StringBuilder();
                 sb.AppendFormat("Unable to locate installer start-up data file {0}", UPDATE_DATA_FILE).AppendLine();
                 // Each folder that was searched is listed in the message.
-                foreach (var file in psf)
+                foreach (var folder in searchedFolders)
                 {
-                    sb.AppendFormat(" ==> file not found in [{0}]", file).AppendLine();
+                    sb.AppendFormat(" ==> file not found in [{0}]", folder).AppendLine();
                 }
                 sb.AppendLine().AppendLine("Please go to the website and download the latest installer");
                 MessageBox.Show(sb.ToString(), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
