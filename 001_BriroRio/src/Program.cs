@@ -19,7 +19,7 @@ namespace BriroRio
             var cla = new CommandLineArgs(args);
 
             // The default output goes beside the executable, wherever it was launched from.
-            var exe_dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var exe_dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string outfilename = Path.Combine(exe_dir, "DriveList.xml");
             if (cla.ContainsKey("outfile"))
             {

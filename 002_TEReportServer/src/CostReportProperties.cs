@@ -69,7 +69,7 @@ namespace TEReportServer
                 {
                     sqlCommand.Connection = _con;
                     sqlCommand.CommandText = string.Format("SELECT isnull(Employee.Surname,'') + ', ' + isnull(Employee.Forename1,'') + isnull(Employee.Forename2,'')  AS FullName, Employee.Id, CostTransaction.TransactionType, CostTransaction.CategoryId, Category.Description, CostTransaction.Amount,CostTransaction.Date, Expense.Description, Category.Reimbursement, CostTransaction.ID, CostTransaction.Description FROM ((CostTransaction LEFT JOIN Expense ON CostTransaction.TransactionType = Expense.Type) INNER JOIN Employee ON CostTransaction.EmployeeId = Employee.Id) INNER JOIN Category ON CostTransaction.CategoryId = Category.Id WHERE [CostTransaction].TransactionType = @TransactionType {0} AND Employee.CompanyId= @CompanyId ", GetDepartmentsSQLCondition);
-                    sqlCommand.Parameters.AddWithValue("TransactionType", (object)Benefits ?? string.Empty);
+                    sqlCommand.Parameters.AddWithValue("TransactionType", Benefits ?? string.Empty);
                     sqlCommand.Parameters.AddWithValue("CompanyId", CompanyId);
 
                     if (!AllDates)

@@ -68,8 +68,8 @@ namespace TEReportServer
                                                     "WHERE [Transaction].Type IN ({0}) AND ([Transaction].[Date] BETWEEN @DateStart AND @DateEnd) AND [Transaction].Cash>0 AND Employee.CompanyId=@CompanyId", categories);
 
                     // SqlDbType.Date drops any time part, and BETWEEN includes both end dates.
-                    cmd.Parameters.Add("DateStart", System.Data.SqlDbType.Date).Value = DateRangeStart;
-                    cmd.Parameters.Add("DateEnd", System.Data.SqlDbType.Date).Value = DateRangeEnd;
+                    cmd.Parameters.Add("DateStart", SqlDbType.Date).Value = DateRangeStart;
+                    cmd.Parameters.Add("DateEnd", SqlDbType.Date).Value = DateRangeEnd;
                     cmd.Parameters.AddWithValue("CompanyId", CompanyId);
 
                     _con.Open();
@@ -135,9 +135,9 @@ namespace TEReportServer
                                         "FROM [Interest] LEFT JOIN [Transaction] ON [Transaction].[WorkSheetId] = [Interest].[Id] AND [Transaction].[EmployeeId] = [Interest].[EmployeeId] " +
                                         "WHERE [Transaction].Type = 'H' AND ([Transaction].[Date] BETWEEN @DateStart AND @DateEnd) AND [Transaction].EmployeeId = @EmployeeId";
 
-                    cmd.Parameters.Add("DateStart", System.Data.SqlDbType.Date).Value = DateRangeStart;
-                    cmd.Parameters.Add("DateEnd", System.Data.SqlDbType.Date).Value = DateRangeEnd;
-                    cmd.Parameters.Add("EmployeeId", System.Data.SqlDbType.Int).Value = employeeID;
+                    cmd.Parameters.Add("DateStart", SqlDbType.Date).Value = DateRangeStart;
+                    cmd.Parameters.Add("DateEnd", SqlDbType.Date).Value = DateRangeEnd;
+                    cmd.Parameters.Add("EmployeeId", SqlDbType.Int).Value = employeeID;
 
                     con.Open();
 
@@ -174,7 +174,7 @@ namespace TEReportServer
                 {
                     cmd.Connection = con;
                     cmd.CommandText = "Select [Transaction].Option00 FROM [Transaction] WHERE [Transaction].ID = @TransactionId";
-                    cmd.Parameters.Add("TransactionId", System.Data.SqlDbType.Int).Value = transactionID;
+                    cmd.Parameters.Add("TransactionId", SqlDbType.Int).Value = transactionID;
 
                     con.Open();
 

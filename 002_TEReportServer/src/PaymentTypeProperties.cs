@@ -101,8 +101,8 @@ namespace TEReportServer
                         // The date filter is appended last and its parameters are added only here,
                         // so with AllDates no date parameters exist.
                         cmd.CommandText += " AND [Transaction].[Date] BETWEEN @DateStart AND @DateEnd";
-                        cmd.Parameters.Add("DateStart", System.Data.SqlDbType.Date).Value = DateRangeStart;
-                        cmd.Parameters.Add("DateEnd", System.Data.SqlDbType.Date).Value = DateRangeEnd;
+                        cmd.Parameters.Add("DateStart", SqlDbType.Date).Value = DateRangeStart;
+                        cmd.Parameters.Add("DateEnd", SqlDbType.Date).Value = DateRangeEnd;
                     }
 
                     _con.Open();
