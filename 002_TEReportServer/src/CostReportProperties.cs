@@ -93,13 +93,13 @@ namespace TEReportServer
                                 CategoryDescription = GetDBStringValue(myReader, 4),
                                 TransactionDate = GetDBDateValue(myReader, 6),
                                 ExpenseDescription = GetDBStringValue(myReader, 7),
-                                Reinbursement = GetDBBoolValue(myReader, 8),
+                                Reimbursement = GetDBBoolValue(myReader, 8),
                                 WorkSheetId = GetDBIntValue(myReader, 9),
                                 CategoryTransDescription = GetDBStringValue(myReader, 10)
                             };
 
                             row.NameId = row.FullName + GetDBIntValue(myReader, 1);
-                            row.Amount = row.Reinbursement ? decimal.Negate(GetDBDecimalValue(myReader, 5)) : GetDBDecimalValue(myReader, 5);
+                            row.Amount = row.Reimbursement ? decimal.Negate(GetDBDecimalValue(myReader, 5)) : GetDBDecimalValue(myReader, 5);
                             temp.Add(row);
                             _expenseDescription  = row.ExpenseDescription;
                         }

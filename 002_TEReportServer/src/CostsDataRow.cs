@@ -12,7 +12,7 @@ namespace TEReportServer
         public DateTime TransactionDate { get; set; }
         public int CategoryType { get; set; }
         public string CategoryDescription { get; set; }
-        public bool Reinbursement { get; set; }
+        public bool Reimbursement { get; set; }
         public int WorkSheetId { get; set; }
         public string CategoryTransDescription { get; set; }
     }

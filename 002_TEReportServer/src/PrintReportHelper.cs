@@ -79,9 +79,9 @@ namespace TEReportServer
         /// PaperSize and Margins are in hundredths of an inch, e.g. 850 gives "8.5in" and 25 gives
         /// "0.25in".
         /// </summary>
-        static string ToInches(int hundrethsOfInch)
+        static string ToInches(int hundredthsOfInch)
         {
-            double inches = hundrethsOfInch / 100.0;
+            double inches = hundredthsOfInch / 100.0;
             return inches.ToString(System.Globalization.CultureInfo.InvariantCulture) + "in";
         }
 
