@@ -48,34 +48,34 @@ namespace TEReportServer
         {
             get
             {
-                string reportName = string.Empty;
+                string title = string.Empty;
 
                 switch (ReportName)
                 {
                     case "bentotal":
-                        reportName = "Benefits - Totals Only";
+                        title = "Benefits - Totals Only";
                         break;
                     case "benemp":
-                        reportName = "Benefits by Employee";
+                        title = "Benefits by Employee";
                         break;
                     case "benemptr":
-                        reportName = "Benefits by Employee and Transaction";
+                        title = "Benefits by Employee and Transaction";
                         break;                    
                     case "emptotal":
-                        reportName = "Employees - Benefits Totals Only";
+                        title = "Employees - Benefits Totals Only";
                         break;
                     case "empben":
-                        reportName = "Employee by Benefit";
+                        title = "Employee by Benefit";
                         break;
                     case "empbentr":
-                        reportName = "Employee by Benefit and Transaction";
+                        title = "Employee by Benefit and Transaction";
                         break;
                     case "emptax":
-                        reportName = string.Format("Employee by Benefit for Tax Return {0}", CustomVar);
+                        title = string.Format("Employee by Benefit for Tax Return {0}", CustomVar);
                         break;
                 }
 
-                return reportName;
+                return title;
             }
         }
 

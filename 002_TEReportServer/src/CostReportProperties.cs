@@ -45,18 +45,18 @@ namespace TEReportServer
         {
             get
             {
-                string reportName =string.Empty;
+                string title =string.Empty;
 
                 if(string.IsNullOrEmpty(_expenseDescription))
                 {
-                    reportName = " ";
+                    title = " ";
                 }
                 else
                 {
-                    reportName ="Cost Incurred against " + _expenseDescription ;
+                    title ="Cost Incurred against " + _expenseDescription ;
                     
                 }
-                return reportName;
+                return title;
             }
         }
 

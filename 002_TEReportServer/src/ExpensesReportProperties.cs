@@ -38,31 +38,31 @@ namespace TEReportServer
         {
             get
             {
-                string reportName = string.Empty;
+                string title = string.Empty;
 
                 switch (ReportName)
                 {
                     case "exptotal":
-                        reportName = "Expenses - Total Only";
+                        title = "Expenses - Total Only";
                         break;
                     case "expemp":
-                        reportName = "Expenses by Employee";
+                        title = "Expenses by Employee";
                         break;
                     case "expemptr":
-                        reportName = "Expenses by Employee and Transaction";
+                        title = "Expenses by Employee and Transaction";
                         break;
                     case "emptotal":
-                        reportName = "Employees - Expenses Totals Only";
+                        title = "Employees - Expenses Totals Only";
                         break;
                     case "empexp":
-                        reportName = "Employee by Expenses";
+                        title = "Employee by Expenses";
                         break;
                     case "empexptr":
-                        reportName = "Employee by Expenses and Transaction";
+                        title = "Employee by Expenses and Transaction";
                         break;
                 }
 
-                return reportName;
+                return title;
             }
         }
 

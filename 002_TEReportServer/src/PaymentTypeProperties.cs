@@ -47,32 +47,32 @@ namespace TEReportServer
         {
             get
             {
-                string report = string.Empty;
+                string title = string.Empty;
 
                 // An unrecognised CustomVar gives an empty title.
                 switch (CustomVar)
                 {
                     case "B":
-                        report = "Payrolled benefits and expenses";
+                        title = "Payrolled benefits and expenses";
                         break;
                     case "N":
-                        report = "NonTaxable No Dispensation";
+                        title = "NonTaxable No Dispensation";
                         break;
                     case "D":
-                        report = "Dispensation";
+                        title = "Dispensation";
                         break;
                     case "P":
-                        report = "PAYE Settlement Agreement";
+                        title = "PAYE Settlement Agreement";
                         break;
                     case "T":
-                        report = "Taxable";
+                        title = "Taxable";
                         break;
                     case "S":
-                        report = "Taxable and S336 et seq";
+                        title = "Taxable and S336 et seq";
                         break;
                 }
 
-                return report;
+                return title;
             }
         }
 
