@@ -81,7 +81,7 @@ namespace TEReportServer
 
         private List<BenefitsDataRow> GetRowData()
         {
-            var temp = new List<BenefitsDataRow>();
+            var rows = new List<BenefitsDataRow>();
             using (var sqlCommand = new SqlCommand())
             {
                 using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.MVESuite)))
@@ -115,20 +115,20 @@ namespace TEReportServer
                                               TransactionId = GetDBIntValue(myReader, 9)
                                           };
 
-                            temp.Add(row);
+                            rows.Add(row);
 
                         }
                     }
                 }
             }
 
-            Tracer.AddInfo(string.Format("{0} rows returned from query", temp.Count));
-            return temp;
+            Tracer.AddInfo(string.Format("{0} rows returned from query", rows.Count));
+            return rows;
         }
 
         private List<BenefitsTaxReturnDataRow> GetTaxReturnRowData()
         {
-            var temp = new List<BenefitsTaxReturnDataRow>();
+            var rows = new List<BenefitsTaxReturnDataRow>();
             using (var sqlCommand = new SqlCommand())
             {
                 using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.MVESuite)))
@@ -143,14 +143,14 @@ namespace TEReportServer
                         while (myReader.Read())
                         {
                             //get data for employee
-                            temp.AddRange(GetEmployeeTaxReturnData(GetDBIntValue(myReader, 0), GetDBStringValue(myReader, 1), GetDBStringValue(myReader, 2)));
+                            rows.AddRange(GetEmployeeTaxReturnData(GetDBIntValue(myReader, 0), GetDBStringValue(myReader, 1), GetDBStringValue(myReader, 2)));
                         }
                     }
                 }
             }
 
-            Tracer.AddInfo(string.Format("{0} rows returned from query", temp.Count));
-            return temp;
+            Tracer.AddInfo(string.Format("{0} rows returned from query", rows.Count));
+            return rows;
         }
 
         private List<BenefitsTaxReturnDataRow> GetEmployeeTaxReturnData(int employeeId, string employeeName, string worksNumber)

@@ -62,7 +62,7 @@ namespace TEReportServer
 
         private List<CostsDataRow> GetRowData()
         {
-            var temp = new List<CostsDataRow>();
+            var rows = new List<CostsDataRow>();
             using (var sqlCommand = new SqlCommand())
             {
                 using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.MVESuite)))
@@ -100,15 +100,15 @@ namespace TEReportServer
 
                             row.NameId = row.FullName + GetDBIntValue(myReader, 1);
                             row.Amount = row.Reimbursement ? decimal.Negate(GetDBDecimalValue(myReader, 5)) : GetDBDecimalValue(myReader, 5);
-                            temp.Add(row);
+                            rows.Add(row);
                             _expenseDescription  = row.ExpenseDescription;
                         }
                     }
                 }
             }
             
-            Tracer.AddInfo(string.Format("{0} rows returned from query", temp.Count));
-            return temp;
+            Tracer.AddInfo(string.Format("{0} rows returned from query", rows.Count));
+            return rows;
         }
 
         #endregion

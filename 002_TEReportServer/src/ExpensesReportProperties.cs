@@ -114,7 +114,7 @@ namespace TEReportServer
 
         private List<BenefitsDataRow> GetRowData()
         {
-            var temp = new List<BenefitsDataRow>();
+            var rows = new List<BenefitsDataRow>();
             using (var sqlCommand = new SqlCommand())
             {
                 using (_con = new SqlConnection(DatabaseHelper.GetDatabaseConnectionString(PTPProduct.MVESuite)))
@@ -154,15 +154,15 @@ namespace TEReportServer
                                 TransactionId = GetDBIntValue(myReader, 9)
                             };
 
-                            temp.Add(row);
+                            rows.Add(row);
 
                         }
                     }
                 }
             }
 
-            Tracer.AddInfo(string.Format("{0} rows returned from query", temp.Count));
-            return temp;
+            Tracer.AddInfo(string.Format("{0} rows returned from query", rows.Count));
+            return rows;
         }
     }
 }
